@@ -17,7 +17,7 @@ namespace SatelliteManager
         public void SetUpPinHardware(Dictionary<string, int> gpios)
         {
             hardware = gpios;
-            _controller = new GpioController(PinNumberingScheme.Logical);
+            _controller = new GpioController();
             foreach (KeyValuePair<string, int> kvp in hardware)
             {
                 _controller.OpenPin(kvp.Value);
