@@ -96,7 +96,6 @@ namespace SatelliteManager
             try
             {
                 SyncModem();
-                _modem.DiscardInBuffer();
 
                 IridiumSessionResponse response = new IridiumSessionResponse();
 
@@ -110,6 +109,7 @@ namespace SatelliteManager
                 {
                     log.Debug("ModemDriver : Receive Message Session Successful {0}", _status.MtNumberOfMessages);
                     byte[] message = System.Text.Encoding.ASCII.GetBytes(IridiumCommands.GetCommand("read_binary"));
+                    _modem.DiscardInBuffer();
                     _modem.Write(message, 0, message.Length);
 
                     ParseMTMessage();

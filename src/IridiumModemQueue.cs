@@ -62,8 +62,8 @@ namespace SatelliteManager
                 {
                     try
                     {
-                        ReadSatelliteStatus();
                         CheckBufferActions();
+                        ReadSatelliteStatus();
 
                         if (_data.ringActivated || _status.IsMtMessageInBuffer)        // Receive Message If We Can
                         {
