@@ -165,7 +165,7 @@ namespace SatelliteManager
             {
                 var response = OpenIridiumSession();
 
-                if (response.MoStatus > SUCCESSFUL_MO_SENT_THRESHOLD)
+                if (response.MoStatus >= SUCCESSFUL_MO_SENT_THRESHOLD)
                 {
                     throw new SatelliteServiceError("ModemDriver : Write Message Session Error " + response.MoStatus.ToString());
                 }

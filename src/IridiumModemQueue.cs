@@ -88,14 +88,14 @@ namespace SatelliteManager
         private int PackageMessages(out byte[] package)
         {
             int size = 0;       // total size of _message
-            package = new byte[MAXIMUM_NUMBER_OF_TRANSMIT_BYTES];
+            package = new byte[MAXIMUM_NUMBER_OF_TRANSMIT_BYTES + 2];
             lock (_sendLock)
             {
                 if (_highPriorityMessages.Count > 0)
                 {
                     foreach (byte[] message in new List<byte[]>(_highPriorityMessages))
                     {
-                        if ((size + message.Length) >= IridiumModemDriver.MAXIMUM_NUMBER_OF_TRANSMIT_BYTES - 2)
+                        if ((size + message.Length) >= IridiumModemDriver.MAXIMUM_NUMBER_OF_TRANSMIT_BYTES)
                         {
                             break;      // Next package should be able to contain it
                         }
@@ -106,7 +106,7 @@ namespace SatelliteManager
                 }
                 if (_lowPriorityMessages.Count > 0)
                 {
-                    if ((size + _lowPriorityMessages[0].Length) < IridiumModemDriver.MAXIMUM_NUMBER_OF_TRANSMIT_BYTES - 2)
+                    if ((size + _lowPriorityMessages[0].Length) < IridiumModemDriver.MAXIMUM_NUMBER_OF_TRANSMIT_BYTES)
                     {
                         Array.Copy(_lowPriorityMessages[0], 0, package, size, _lowPriorityMessages[0].Length);
                         size += _lowPriorityMessages[0].Length;
@@ -161,7 +161,10 @@ namespace SatelliteManager
                 {
                     byte[] retryMessage = new byte[size];
                     Array.Copy(packagedMessage, retryMessage, size);
-                    _highPriorityMessages.Insert(0, retryMessage);
+                    lock (_sendLock)
+                    {
+                        _highPriorityMessages.Insert(0, retryMessage);
+                    }
                     log.Error("Re-throwing {0} in SendMessage(). Error with writing new message. {1}", ex.GetType(), ex.Message);
                     throw;
 
@@ -172,13 +175,13 @@ namespace SatelliteManager
              {
                  var response = OpenIridiumSession();
 
-                 if (response.MoStatus > IridiumModemDriver.SUCCESSFUL_MO_SENT_THRESHOLD)
+                 if (response.MoStatus >= IridiumModemDriver.SUCCESSFUL_MO_SENT_THRESHOLD)
                  {
                     throw new Exception("ModemDriver : Write Message Session Error " + response.MoStatus.ToString());
                  }
 
                  log.Debug("SendMessage : Successful Write Message Session " + response.MoStatus.ToString());
-                 _data.clearBuffers = new ValueTuple<bool, int>(true, IridiumModemDriver.SUCCESSFUL_CLEAR);
+                 _data.clearBuffers = new ValueTuple<bool, int>(true, (_data.clearBuffers.Item1 && response.MtStatus != IridiumModemDriver.SUCCESSFUL_MT_RECEIVED) ? 2 : IridiumModemDriver.SUCCESSFUL_CLEAR);
              }
              catch (Exception ex)
              {

@@ -108,6 +108,7 @@ namespace SatelliteManager
                             byte[] msg = MessageReceived(data);
                             if(msg!=null) { stream.Write(msg, 0, msg.Length); }
                         }
+                        client.Close();
                     }
                     catch (Exception e)
                     {

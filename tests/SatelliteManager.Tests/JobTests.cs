@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO.Ports;
 using System.Net;
 using System.Net.Sockets;
@@ -12,7 +13,6 @@ namespace SatelliteManager.Tests
     public class JobTests
     {
         private const string Imei = "300234010753370";
-        private static readonly List<TcpClient> Clients = new List<TcpClient>();    // kept open: a Receiver spins once its client leaves
 
         [Fact]
         public void StartSetsUpTheModemAndAnswersItsIdentity()
@@ -25,6 +25,12 @@ namespace SatelliteManager.Tests
             Assert.Equal(Modem.Revision, Ask(service, "revision"));
             Assert.Null(Ask(service, "hello"));
             Assert.Equal(Imei, Ask(service, "imei"));
+
+            service.Close();
+            Thread.Sleep(500);
+            TimeSpan busy = Process.GetCurrentProcess().TotalProcessorTime;
+            Thread.Sleep(2000);
+            Assert.True(Process.GetCurrentProcess().TotalProcessorTime - busy < TimeSpan.FromSeconds(1), "the receiver spins after its client left");
         }
 
         [Fact]
@@ -47,10 +53,15 @@ namespace SatelliteManager.Tests
             Thread.Sleep(500);
             Assert.StartsWith("False,", Ask(service, "status"));
 
+            string port = Path.Combine(Path.GetTempPath(), "iridium-" + Guid.NewGuid().ToString("N"));
+            var second = new Modem(port, Imei, 5);
             var director = new BuildDirector();
-            director.BuildSatellite(Config("/dev/null"));
+            director.BuildSatellite(Config(port));
+            director.GetSatellite().Run();
             Assert.Throws<Exception>(() => director.GetSatellite().Send(new byte[270]));
-            director.GetSatellite().Send(new byte[269]);
+            director.GetSatellite().Send(Encoding.ASCII.GetBytes(new string('x', 269)), true);
+            director.GetSatellite().Send(Encoding.ASCII.GetBytes("next"), true);
+            Until(() => second.Delivered.Contains(new string('x', 269)) && second.Delivered.Contains("next"));
         }
 
         [Fact]
@@ -60,6 +71,18 @@ namespace SatelliteManager.Tests
             Until(() => modem.Commands.Count(c => c == "AT+SBDSX") >= 4);
             Assert.Equal("first", Ask(service, "message"));
             Assert.Equal("second", Ask(service, "message"));
+            Assert.Equal("False", Ask(service, "check"));
+
+            int polls = modem.Commands.Count(c => c == "AT+SBDSX");
+            Until(() => modem.Commands.Count(c => c == "AT+SBDSX") > polls);
+            Thread.Sleep(1000);
+            modem.Queue("third");
+            Ask(service, "w+reply");
+            Until(() => modem.Delivered.Contains("reply"));
+            polls = modem.Commands.Count(c => c == "AT+SBDSX");
+            Until(() => modem.Commands.Count(c => c == "AT+SBDSX") >= polls + 2);
+            Thread.Sleep(500);
+            Assert.Equal("third", Ask(service, "message"));
             Assert.Equal("False", Ask(service, "check"));
         }
 
@@ -115,12 +138,7 @@ namespace SatelliteManager.Tests
             }
             int tcpPort = FreePort();
             new TcpController(tcpPort, Config(port)).StartController();
-            var client = new TcpClient("127.0.0.1", tcpPort);
-            lock (Clients)
-            {
-                Clients.Add(client);
-            }
-            return (modem, client.GetStream());
+            return (modem, new TcpClient("127.0.0.1", tcpPort).GetStream());
         }
 
         private static string Config(string port, string type = "iridium", string useHardware = "false")
