@@ -188,14 +188,14 @@ namespace SatelliteManager
             string response = ParseResponse(_modem.ReadTo(READ_TO_QUERY_STRING));
             log.Debug("ModemDriver : Session Opened and Response : " + response);
             string[] responseResult = response.Split(new[] { ':', ',' });
-            IridiumSessionResponse ireturn;
-            ireturn.MoStatus = int.Parse(responseResult[1]);
-            ireturn.MoSequenceNumber = int.Parse(responseResult[2]);
-            ireturn.MtStatus = int.Parse(responseResult[3]);
-            ireturn.MtSequenceNumber = int.Parse(responseResult[4]);
-            ireturn.MtLength = int.Parse(responseResult[5]);
-            ireturn.MtQueued = int.Parse(responseResult[6]);
-            return ireturn;
+            IridiumSessionResponse sessionResponse;
+            sessionResponse.MoStatus = int.Parse(responseResult[1]);
+            sessionResponse.MoSequenceNumber = int.Parse(responseResult[2]);
+            sessionResponse.MtStatus = int.Parse(responseResult[3]);
+            sessionResponse.MtSequenceNumber = int.Parse(responseResult[4]);
+            sessionResponse.MtLength = int.Parse(responseResult[5]);
+            sessionResponse.MtQueued = int.Parse(responseResult[6]);
+            return sessionResponse;
         }
 
         protected int ClearModemBuffers(int whichBuffer = 2)
@@ -275,14 +275,14 @@ namespace SatelliteManager
 
                 message.checksum = (((int)buffer[message.length] << 8) + (int)buffer[message.length + 1]);
                 message.data = new byte[message.length];
-                int testCnt = 0;
+                int calculatedChecksum = 0;
                 for (var i = 0; i < message.length; i++)
                 {
                     message.data[i] = buffer[i];
-                    testCnt += buffer[i];
+                    calculatedChecksum += buffer[i];
                 }
 
-                if (message.checksum != testCnt)
+                if (message.checksum != calculatedChecksum)
                 {
                     log.Warn("ModemDriver : Receive Message Checksum Error " + message.checksum.ToString());
                     throw new Exception("ModemDriver : Receive Message Checksum Error " + message.checksum.ToString());

@@ -17,7 +17,7 @@ namespace SatelliteManager
         //mt buffer
         public bool readyToSendMessage;
         //clear buffers
-        public (bool mobuffer, int mtbuffer) clearBuffers;
+        public (bool pending, int whichBuffer) clearBuffers;
         //flush
         public bool flushBuffers;
     }
