@@ -273,7 +273,7 @@ namespace SatelliteManager
                     buffer[i] = (byte)_modem.ReadByte();
                 }
 
-                message.checksum = (((int)buffer[message.length] << 8) + (int)buffer[message.length + 1]);
+                message.checksum = ((buffer[message.length] << 8) + buffer[message.length + 1]);
                 message.data = new byte[message.length];
                 int calculatedChecksum = 0;
                 for (var i = 0; i < message.length; i++)
